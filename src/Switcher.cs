@@ -1201,6 +1201,50 @@ namespace Janus.Crestron.AudioControl.CMSeries
         }
 
         //
+        // Process query for the zones' sources
+        //
+        internal void ProcessInputQuery(string data, SwitcherMessageItem lastMsg)
+        {
+            DBG.d ("ProcessInputQuery " + data);
+
+            // response is one source per SYSTEMstat row, split by a space, in the rows' order
+            string[] tokens = data.Split(' ');
+
+            for (int row = 0; (row < NUM_ZONES) && (row < tokens.Length); ++row)
+            {
+                // parseSystemStat recorded which zone each row reports
+                ushort output = _outputToSignalMap[row];
+                string source = tokens[row];
+                int signal;
+
+                // a Dante source is sent as V<device><channel name>, see SetDanteAudioInput
+                Match match = System.Text.RegularExpressions.Regex.Match(source, "^V(\\d+)(C[MS]\\d+)$");
+
+                if (SOURCE_SIGNAL_MAP.TryGetValue(source, out signal) || STEREO_MONO_SIGNAL_MAP.TryGetValue(source, out signal))
+                {
+                    DBG.d("update zone " + output + " source " + signal);
+
+                    if (AudioSwitchDelegate != null)
+                        AudioSwitchDelegate((ushort)signal, output);
+                }
+                else if (match.Success && DANTE_SOURCE_SIGNAL_MAP.TryGetValue(match.Groups[2].Value, out signal))
+                {
+                    int device = int.Parse(match.Groups[1].Value);
+                    ushort input = (ushort)(((device - 1) << DANTE_DEVICE_SHIFT) | (signal - 1));
+
+                    DBG.d("update zone " + output + " dante source " + input);
+
+                    if (DanteSwitchDelegate != null)
+                        DanteSwitchDelegate(input, output);
+                }
+                else
+                {
+                    DBG.w("ProcessInputQuery: unknown source " + source + " for zone " + output);
+                }
+            }
+        }
+
+        //
         // Process query for lipsync state
         //
         internal void ProcessLipSyncQuery(string data, SwitcherMessageItem lastMsg)

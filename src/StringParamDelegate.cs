@@ -1,0 +1,6 @@
+using Crestron.SimplSharp;
+
+namespace Janus.Comms
+{
+    public delegate void StringParamDelegate(SimplSharpString value);
+}
