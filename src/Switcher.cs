@@ -103,8 +103,8 @@ namespace Janus.Crestron.AudioControl.CMSeries
         private static readonly Janus.Debug.Debug DBG = new Janus.Debug.Debug(typeof(Switcher).FullName);
 
         /// <summary>
-        /// These are column positions in each CSV row. COUNT is the number of columns and also the
-        /// row stride used in parseSystemStat.
+        /// These are column positions in each CSV row. COUNT is the number of columns that
+        /// parseSystemStat reads from each row.
         /// </summary>
         private enum CSVMap
         {
@@ -433,7 +433,8 @@ namespace Janus.Crestron.AudioControl.CMSeries
             DBG.v("parseSystemStat :: " + csv.IndexOf(CSV_EOL));
             char[] sep2 = {',', '\n'};
             string [] tokens = csv.Split(sep2);
-            int CSV_MAP_COUNT = (int)CSVMap.COUNT;
+            // The row stride is the header's token count: COUNT, or one more when rows end with a comma.
+            int CSV_MAP_COUNT = csv.Split('\n')[0].Split(',').Length;
             // index counts CSV rows and output is the zone reported. They start equal and differ
             // only after the jump to the digital zones.
             ushort index = 1;
@@ -446,9 +447,9 @@ namespace Janus.Crestron.AudioControl.CMSeries
             // names starts at 1 not 0
             while (output <= NUM_ZONES)
             {
-                // Rows are read by stride. Row r starts at token COUNT * r, and row 0 is the
+                // Rows are read by stride. Row r starts at token CSV_MAP_COUNT * r, and row 0 is the
                 // header, so the first zone row is index 1. The whole layout depends on every row
-                // splitting into exactly COUNT tokens.
+                // splitting into as many tokens as the header.
                 string name = tokens[CSV_MAP_COUNT * index];
 
 
@@ -479,11 +480,12 @@ namespace Janus.Crestron.AudioControl.CMSeries
 
                 string volume = tokens[CSV_MAP_COUNT*index+(int)CSVMap.VOLUME];
                 DBG.v("volume: " + volume);
-                ushort volume_u = ushort.Parse(volume);
+                int volume_i = int.Parse(volume);
                 // SIMPL Volume values are 0-100
                 // raw values are 0-80
                 // Array is 0-based for zones though
-                _zoneVolume[output-1].UpdateLevelToActualValue((ushort)volume_u);
+                // The reading is signed; the level handler clamps a negative one to 0
+                _zoneVolume[output-1].UpdateLevelToActualValue(volume_i);
 
                 string bass = tokens[CSV_MAP_COUNT*index+(int)CSVMap.BASS];
                 DBG.v("bass: " + bass);
@@ -536,7 +538,8 @@ namespace Janus.Crestron.AudioControl.CMSeries
 
                 string groupValue = tokens[CSV_MAP_COUNT*index+(int)CSVMap.GROUP];
                 DBG.v("group: " + groupValue);
-                ushort groupValue_u = ushort.Parse(groupValue);
+                // digital output rows report group -1
+                ushort groupValue_u = (ushort)int.Parse(groupValue);
                 // Group feedback is sent only for the analog zones 1-4. Digital output rows are
                 // parsed but never reported to GroupDelegate.
                 if ((GroupDelegate != null) && (output <= NUM_ANALOG_ZONES))
@@ -592,8 +595,11 @@ namespace Janus.Crestron.AudioControl.CMSeries
 
             TCPSocketClient sock = new TCPSocketClient();
             sock.Initialise(Ip_Address, Port, _ipBufferSize);
-            // A new handler replaces the one built in the constructor. It subscribes to connection
-            // changes before OpenComms so the first state change is not missed.
+            // A new handler replaces the one built in the constructor or by an earlier connection,
+            // which is closed first. It subscribes to connection changes before OpenComms so the
+            // first state change is not missed.
+            _msgHandler.onConnectStateChanged -= this.ConnectionStateChanged;
+            _msgHandler.Dispose();
             _msgHandler = new CrestronSharpMsgHandler (this);
             _msgHandler.onConnectStateChanged += new MessageHandlerBase.ConnectStateChangedEventHandler(this.ConnectionStateChanged);
             // Pass the physical comms interface to the message handler
@@ -614,6 +620,8 @@ namespace Janus.Crestron.AudioControl.CMSeries
             // assigned, they are silently dropped.
             _serialPort.SerialTxDelegate = new StringParamDelegate(serialOut);
             DBG.i("Serial connection created");
+            _msgHandler.onConnectStateChanged -= this.ConnectionStateChanged;
+            _msgHandler.Dispose();
             _msgHandler = new CrestronSharpMsgHandler (this);
             // The same order as the TCP path applies: subscribe first, then open, so the first
             // connection state reaches ConnectionStateChanged.

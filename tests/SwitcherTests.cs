@@ -163,6 +163,18 @@ public class SwitcherTests
         // Group feedback is for the analog zones only, and what the device reports is not sent back.
         Assert.DoesNotContain(_feedback, f => f.StartsWith("GroupDelegate 5"));
         Assert.All(Commands(), c => Assert.EndsWith("?", c));
+
+        // Rows ending with a comma, a negative volume and the digital outputs' group -1.
+        _feedback.Clear();
+        _replies["SYSTEMstat?"] = "GLOBAL TEMP: 95 F & Normal\r\n\r\n" +
+            "Name,#,Power state,Input,Volume,Bass,Treble,EQ,Group,Temp Sens,Sig Sense,\r\n" +
+            "Zone 1,A,on,NX5,-45,0,0,EQ3,1,Normal,0,\r\nZone 2,B,on,NX6,-45,0,0,EQ3,1,Normal,0,\r\n" +
+            "Zone 3,C,on,NX7,-45,0,0,EQ3,1,Normal,0,\r\nZone 4,D,off,NX7,-90,0,0,EQ3,1,Normal,0,\r\n" +
+            "Digital Out A,1,on,MX1,0,0,0,EQ3,-1,Normal,,\r\nDigital Out B,2,on,MX1,0,0,0,EQ3,-1,Normal,,";
+        _switcher.MessageSendHeartbeat();
+        WaitForPollEnd();
+        foreach (string expected in new[] { "PowerDelegate 4 0", "VolumeDelegate 4 0", "GroupDelegate 4 1", "PowerDelegate 6 1", "CurrentZoneEQDelegate 6 4" })
+            Assert.Contains(expected, _feedback);
     }
 
     [Fact]
