@@ -158,7 +158,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
         private ushort _treble = 0;
         private ushort _lipsync = 0;
 
-        private ushort[] _outputToSignalMap = new ushort[NUM_ZONES];
+        private ushort[] _rowToOutputMap = new ushort[NUM_ZONES];
 
 
         private void _initLevelHandlers()
@@ -434,7 +434,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
             char[] sep2 = {',', '\n'};
             string [] tokens = csv.Split(sep2);
             // The row stride is the header's token count: COUNT, or one more when rows end with a comma.
-            int CSV_MAP_COUNT = csv.Split('\n')[0].Split(',').Length;
+            int rowStride = csv.Split('\n')[0].Split(',').Length;
             // index counts CSV rows and output is the zone reported. They start equal and differ
             // only after the jump to the digital zones.
             ushort index = 1;
@@ -442,15 +442,15 @@ namespace Janus.Crestron.AudioControl.CMSeries
             ushort output = 1;
 
             // A fresh map is made on each parse so rows from an earlier reply never linger.
-            _outputToSignalMap = new ushort[NUM_ZONES];
+            _rowToOutputMap = new ushort[NUM_ZONES];
 
             // names starts at 1 not 0
             while (output <= NUM_ZONES)
             {
-                // Rows are read by stride. Row r starts at token CSV_MAP_COUNT * r, and row 0 is the
+                // Rows are read by stride. Row r starts at token rowStride * r, and row 0 is the
                 // header, so the first zone row is index 1. The whole layout depends on every row
                 // splitting into as many tokens as the header.
-                string name = tokens[CSV_MAP_COUNT * index];
+                string name = tokens[rowStride * index];
 
 
                 // v2.3.0+ there is an extra space in the CSV data when the channels
@@ -467,9 +467,9 @@ namespace Janus.Crestron.AudioControl.CMSeries
 
                 // This records which zone each CSV row was reported as. The map is rebuilt from
                 // scratch on every parse.
-                _outputToSignalMap[index-1] = output;
+                _rowToOutputMap[index-1] = output;
 
-                string powerState = tokens[CSV_MAP_COUNT * index + (int)CSVMap.POWER_STATE];
+                string powerState = tokens[rowStride * index + (int)CSVMap.POWER_STATE];
                 powerState = powerState.Trim();
                 DBG.v("power: " + powerState + " bool " + (powerState == "on"));
                 ushort powerState_u = (powerState == "on") ? (ushort)1 : (ushort)0;
@@ -478,7 +478,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                     PowerDelegate(output, powerState_u);
                 }
 
-                string volume = tokens[CSV_MAP_COUNT*index+(int)CSVMap.VOLUME];
+                string volume = tokens[rowStride*index+(int)CSVMap.VOLUME];
                 DBG.v("volume: " + volume);
                 int volume_i = int.Parse(volume);
                 // SIMPL Volume values are 0-100
@@ -487,7 +487,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                 // The reading is signed; the level handler clamps a negative one to 0
                 _zoneVolume[output-1].UpdateLevelToActualValue(volume_i);
 
-                string bass = tokens[CSV_MAP_COUNT*index+(int)CSVMap.BASS];
+                string bass = tokens[rowStride*index+(int)CSVMap.BASS];
                 DBG.v("bass: " + bass);
                 // bass, treble, eq values are 0-20
                 // dB raw values are -10dB to 10dB, offset by 10 to get positive values
@@ -501,19 +501,19 @@ namespace Janus.Crestron.AudioControl.CMSeries
                 _zoneBass[output-1].UpdateLevelToActualValue(bass_i);
 
 
-                bass = tokens[CSV_MAP_COUNT*index+(int)CSVMap.TREBLE];
-                DBG.v("treble: " + bass);
-                int treble_i = int.Parse(bass);
+                string treble = tokens[rowStride*index+(int)CSVMap.TREBLE];
+                DBG.v("treble: " + treble);
+                int treble_i = int.Parse(treble);
                 treble_i += OFFSET;
 
                 _zoneTreble[output-1].UpdateLevelToActualValue(treble_i);
 
-                bass = tokens[CSV_MAP_COUNT*index+(int)CSVMap.EQ];
-                DBG.v("eq: " + bass);
+                string eq = tokens[rowStride*index+(int)CSVMap.EQ];
+                DBG.v("eq: " + eq);
                 // The pattern takes the trailing number of the EQ field, including a leading minus
                 // sign. If the field has no trailing digits, no EQ feedback is sent for that zone.
                 string pattern = "(-?\\d+)$";
-                Match match = System.Text.RegularExpressions.Regex.Match(bass, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                Match match = System.Text.RegularExpressions.Regex.Match(eq, pattern, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
 
                 if (match.Success)
                 {
@@ -536,7 +536,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                     }
                 }
 
-                string groupValue = tokens[CSV_MAP_COUNT*index+(int)CSVMap.GROUP];
+                string groupValue = tokens[rowStride*index+(int)CSVMap.GROUP];
                 DBG.v("group: " + groupValue);
                 // digital output rows report group -1
                 ushort groupValue_u = (ushort)int.Parse(groupValue);
@@ -1221,7 +1221,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
             for (int row = 0; (row < NUM_ZONES) && (row < tokens.Length); ++row)
             {
                 // parseSystemStat recorded which zone each row reports
-                ushort output = _outputToSignalMap[row];
+                ushort output = _rowToOutputMap[row];
                 string source = tokens[row];
                 int signal;
 
