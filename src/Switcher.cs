@@ -401,7 +401,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                 DBG.v("protection normal");
                 if (ProtectionDelegate != null)
                 {
-                    ProtectionDelegate((ushort)1);
+                    ProtectionDelegate(1);
                 }
             }
             else
@@ -409,7 +409,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                 DBG.v("protection off");
                 if (ProtectionDelegate != null)
                 {
-                    ProtectionDelegate((ushort)0);
+                    ProtectionDelegate(0);
                 }
             }
         }
@@ -431,8 +431,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
         {
             string CSV_EOL = "\r\n";
             DBG.v("parseSystemStat :: " + csv.IndexOf(CSV_EOL));
-            char[] sep2 = {',', '\n'};
-            string [] tokens = csv.Split(sep2);
+            string [] tokens = csv.Split(',', '\n');
             // The row stride is the header's token count: COUNT, or one more when rows end with a comma.
             int rowStride = csv.Split('\n')[0].Split(',').Length;
             // index counts CSV rows and output is the zone reported. They start equal and differ
@@ -518,7 +517,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                 if (match.Success)
                 {
                     DBG.v("match :: " + match.Groups[1].Value);
-                    int eq_i = (int)int.Parse(match.Groups[1].Value);
+                    int eq_i = int.Parse(match.Groups[1].Value);
 
                     // EQ settings go from -11 to 6
                     // punt and call -11 -> 7; 
@@ -532,7 +531,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                     DBG.v("update eq zone " + output + " eq " + eq_i);
                     if (CurrentZoneEQDelegate != null)
                     {
-                        CurrentZoneEQDelegate((ushort)output, (ushort)eq_i);
+                        CurrentZoneEQDelegate(output, (ushort)eq_i);
                     }
                 }
 
@@ -1000,7 +999,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
             if ((value >= (ushort)EQ.MIN) && (value <= (ushort)EQ.MAX))
             {
                 string zone = ZONE_NAME_MAP[output];
-                string msg = zone + "eq" + ((int)value).ToString();
+                string msg = zone + "eq" + value.ToString();
                 _msgHandler.SendMessage(msg, "SET_EQ" + output.ToString());
 
                 if (CurrentZoneEQDelegate != null)
@@ -1029,7 +1028,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
             {
                 string zone = ZONE_NAME_MAP[output];
                 // Lipsync has a zero offset, so the 0-20 level is sent unchanged.
-                string msg = zone + "setlipsync" + ((int)value).ToString();
+                string msg = zone + "setlipsync" + value.ToString();
                 _msgHandler.SendMessage(msg, "SET_LIPSYNC_" + output.ToString());
             }
             else
