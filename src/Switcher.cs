@@ -171,7 +171,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                 ushort output = (ushort)index;
                 // Volume runs from 0 to 100, matching Volume.MIN and Volume.MAX. Bass, treble and
                 // lipsync below use the 0-20 range of their enums.
-                _zoneVolume[output] = new LevelHandler(0, 100);
+                _zoneVolume[output] = new LevelHandler((int)Volume.MIN, (int)Volume.MAX);
                 _zoneVolume[output].onOutputLevelChange = delegate (float level) 
                 {
                     DBG.d("_volume.onOutputLevelChange " + level);
@@ -190,7 +190,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                     }
                 };
         
-                _zoneBass[output] = new LevelHandler(0, 20);
+                _zoneBass[output] = new LevelHandler((int)Bass.MIN, (int)Bass.MAX);
                 _zoneBass[output].onOutputLevelChange = delegate (float level) 
                 {
                     DBG.d("_bass.onOutputLevelChange " + level);
@@ -207,7 +207,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                     }
                 };
 
-                _zoneTreble[output] = new LevelHandler(0, 20);
+                _zoneTreble[output] = new LevelHandler((int)Treble.MIN, (int)Treble.MAX);
                 _zoneTreble[output].onOutputLevelChange = delegate (float level) 
                 {
                     DBG.d("_treble.onOutputLevelChange " + level);
@@ -224,7 +224,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
                     }
                 };
 
-                _zoneLipsync[output] = new LevelHandler(0, 20);
+                _zoneLipsync[output] = new LevelHandler((int)Lipsync.MIN, (int)Lipsync.MAX);
                 _zoneLipsync[output].onOutputLevelChange = delegate (float level) 
                 {
                     DBG.d("_lipsync.onOutputLevelChange " + level);
@@ -490,20 +490,19 @@ namespace Janus.Crestron.AudioControl.CMSeries
                 DBG.v("bass: " + bass);
                 // bass, treble, eq values are 0-20
                 // dB raw values are -10dB to 10dB, offset by 10 to get positive values
-                const ushort OFFSET = 10;
                 int bass_i = int.Parse(bass);
 
                 // The device reports bass and treble in dB from -10 to 10. Adding 10 turns this
                 // into the 0-20 level range, so -3 dB becomes level 7. _setBass and _setTreble
                 // subtract the same offset when sending.
-                bass_i += OFFSET;
+                bass_i += (int)Bass.OFFSET;
                 _zoneBass[output-1].UpdateLevelToActualValue(bass_i);
 
 
                 string treble = tokens[rowStride*index+(int)CSVMap.TREBLE];
                 DBG.v("treble: " + treble);
                 int treble_i = int.Parse(treble);
-                treble_i += OFFSET;
+                treble_i += (int)Treble.OFFSET;
 
                 _zoneTreble[output-1].UpdateLevelToActualValue(treble_i);
 
@@ -663,7 +662,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
         //
         private void ConnectionStateChanged(int newState, int oldState) {
             // Send state info to SIMPL - use delegates
-            if (newState == 32767)
+            if (newState == MessageHandlerBase.CONNECTED)
             {
                 DBG.i("CONNECTED");
                 // Connected feedback and the heartbeat poll fire only on a change from null or
