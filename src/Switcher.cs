@@ -578,7 +578,7 @@ namespace Janus.Crestron.AudioControl.CMSeries
         //
         // construct TCP connection to device
         // this initializes the message handler with the desired config
-        // TCP connection is built on TCPSocketClient, wrapping a SimplSharpSocketClient
+        // TCP connection is built on TCPSocketClient, wrapping a System.Net.Sockets TcpClient
         public void CreateTCPConnection(string Ip_Address, ushort Port)
         {
             // An invalid address logs an error and returns without building a handler, so the one
