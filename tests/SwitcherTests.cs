@@ -76,11 +76,11 @@ public class SwitcherTests
         _sent.Clear();
     }
 
-    // Connects over the serial path, runs a job, and checks every command sent and every feedback given.
-    private void AssertJob(Action job, string[] commands, string[] feedback)
+    // Connects over the serial path, runs the action, and checks every command sent and every feedback given.
+    private void AssertCommandsAndFeedback(Action action, string[] commands, string[] feedback)
     {
         ConnectSerial();
-        job();
+        action();
         WaitFor(() => Commands().Length >= commands.Length);
         Assert.Equal(commands, Commands());
         Assert.Equal(feedback, _feedback);
@@ -213,52 +213,52 @@ public class SwitcherTests
     }
 
     [Fact]
-    public void DevicePowerOnAndOff() => AssertJob(() => { _switcher.DeviceOn(); _switcher.DeviceOff(); },
+    public void DevicePowerOnAndOff() => AssertCommandsAndFeedback(() => { _switcher.DeviceOn(); _switcher.DeviceOff(); },
         new[] { "power1", "power0" }, new string[0]);
 
     [Fact]
-    public void ZonePowerOnAndOff() => AssertJob(() => { _switcher.PowerOn(2); _switcher.PowerOff(7); },
+    public void ZonePowerOnAndOff() => AssertCommandsAndFeedback(() => { _switcher.PowerOn(2); _switcher.PowerOff(7); },
         new[] { "Z2on", "GRP1off" }, new[] { "PowerDelegate 2 1", "PowerDelegate 7 0" });
 
     [Fact]
-    public void MuteOnOffAndToggle() => AssertJob(() => { _switcher.MuteOn(5); _switcher.Mute(5); _switcher.Mute(5); _switcher.MuteOff(6); },
+    public void MuteOnOffAndToggle() => AssertCommandsAndFeedback(() => { _switcher.MuteOn(5); _switcher.Mute(5); _switcher.Mute(5); _switcher.MuteOff(6); },
         new[] { "DXOamute", "DXOaunmute", "DXOamute", "DXObunmute" },
         new[] { "MuteDelegate 5 1", "MuteDelegate 5 0", "MuteDelegate 5 1", "MuteDelegate 6 0" });
 
     [Fact]
-    public void VolumeSetStepsAndClamps() => AssertJob(() => { _switcher.SetVolume(1, 40); _switcher.PressVolumeUp(1); _switcher.SetVolume(1, 150); _switcher.PressVolumeDown(1); },
+    public void VolumeSetStepsAndClamps() => AssertCommandsAndFeedback(() => { _switcher.SetVolume(1, 40); _switcher.PressVolumeUp(1); _switcher.SetVolume(1, 150); _switcher.PressVolumeDown(1); },
         new[] { "Z1setvol40", "Z1setvol41", "Z1setvol100", "Z1setvol99" },
         new[] { "VolumeDelegate 1 40", "VolumeDelegate 1 41", "VolumeDelegate 1 100", "VolumeDelegate 1 99" });
 
     [Fact]
-    public void BassSetAndStepInDecibels() => AssertJob(() => { _switcher.SetBass(1, 7); _switcher.PressBassUp(1); _switcher.PressBassDown(1); },
+    public void BassSetAndStepInDecibels() => AssertCommandsAndFeedback(() => { _switcher.SetBass(1, 7); _switcher.PressBassUp(1); _switcher.PressBassDown(1); },
         new[] { "Z1setbass-3", "Z1setbass-2", "Z1setbass-3" },
         new[] { "BassDelegate 1 7", "BassDelegate 1 8", "BassDelegate 1 7" });
 
     [Fact]
-    public void TrebleStepsStopAtTheEnds() => AssertJob(() => { _switcher.PressTrebleDown(2); _switcher.SetTreble(2, 20); _switcher.PressTrebleUp(2); },
+    public void TrebleStepsStopAtTheEnds() => AssertCommandsAndFeedback(() => { _switcher.PressTrebleDown(2); _switcher.SetTreble(2, 20); _switcher.PressTrebleUp(2); },
         new[] { "Z2settreble-10", "Z2settreble10", "Z2settreble10" },
         new[] { "TrebleDelegate 2 0", "TrebleDelegate 2 20", "TrebleDelegate 2 20" });
 
     [Fact]
-    public void LipsyncSetAndStep() => AssertJob(() => { _switcher.SetLipsync(3, 5); _switcher.PressLipsyncUp(3); _switcher.PressLipsyncDown(3); },
+    public void LipsyncSetAndStep() => AssertCommandsAndFeedback(() => { _switcher.SetLipsync(3, 5); _switcher.PressLipsyncUp(3); _switcher.PressLipsyncDown(3); },
         new[] { "Z3setlipsync5", "Z3setlipsync6", "Z3setlipsync5" },
         new[] { "LipsyncDelegate 3 5", "LipsyncDelegate 3 6", "LipsyncDelegate 3 5" });
 
     [Fact]
-    public void LoudnessOnAndOff() => AssertJob(() => { _switcher.LoudnessOn(4); _switcher.LoudnessOff(4); },
+    public void LoudnessOnAndOff() => AssertCommandsAndFeedback(() => { _switcher.LoudnessOn(4); _switcher.LoudnessOff(4); },
         new[] { "Z4loudness1", "Z4loudness0" }, new[] { "LoudnessDelegate 4 1", "LoudnessDelegate 4 0" });
 
     [Fact]
-    public void EqOutOfRangeSendsNothing() => AssertJob(() => { _switcher.SetEQ(3, 9); _switcher.SetEQ(3, 0); _switcher.SetEQ(3, 4); },
+    public void EqOutOfRangeSendsNothing() => AssertCommandsAndFeedback(() => { _switcher.SetEQ(3, 9); _switcher.SetEQ(3, 0); _switcher.SetEQ(3, 4); },
         new[] { "Z3eq4" }, new[] { "CurrentZoneEQDelegate 3 4" });
 
     [Fact]
-    public void SourceSelect() => AssertJob(() => _switcher.SetAudioInput(5, 1),
+    public void SourceSelect() => AssertCommandsAndFeedback(() => _switcher.SetAudioInput(5, 1),
         new[] { "Z1sourceNX5" }, new[] { "AudioSwitchDelegate 5 1" });
 
     [Fact]
-    public void DanteSourceSelect() => AssertJob(() => _switcher.SetDanteAudioInput(130, 1),
+    public void DanteSourceSelect() => AssertCommandsAndFeedback(() => _switcher.SetDanteAudioInput(130, 1),
         new[] { "Z1sourceV2CM3" }, new[] { "DanteSwitchDelegate 130 1" });
 
     [Fact]
